@@ -59,6 +59,7 @@ namespace CityBuilderBeta
         private static bool open;
         ConfigEntry<string> cfgName;
         ConfigEntry<string> cfgCode;
+        ConfigEntry<string> cfgApi;
         ConfigEntry<Key> cfgKey;
         ConfigEntry<bool> cfgPopups;
         ConfigEntry<float> cfgPopupSeconds;
@@ -114,6 +115,7 @@ namespace CityBuilderBeta
         {
             cfgName = Config.Bind("Tester", "Name", "", "Your tester name on the website. Nothing is sent while it is empty.");
             cfgCode = Config.Bind("Tester", "Code", "", "Filled in by the tracker when it first reaches the website. Keep it to stay the same tester.");
+            cfgApi = Config.Bind("Tester", "Api", Api, "Address of the beta website's API that registrations and reports go to");
             cfgSteamName = Config.Bind("Tester", "UseSteamName", true, "When Name is empty, takes your Steam name as tester name. False: nothing is sent until you set a name yourself.");
             cfgKey = Config.Bind("Tester", "PanelKey", Key.F9, "Opens the list of features to rate");
             cfgPopups = Config.Bind("Popup", "Enabled", true, "Show a popup the first time you use a feature in a game mode, to rate it right away");
@@ -688,7 +690,7 @@ namespace CityBuilderBeta
             busy = true;
             // The using block disposes of the request once the callback has run. busy is cleared
             // before the callback, so an exception in it cannot leave sending blocked.
-            using (var req = new UnityWebRequest(Api + fn, "POST"))
+            using (var req = new UnityWebRequest(cfgApi.Value + fn, "POST"))
             {
                 req.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(json));
                 req.downloadHandler = new DownloadHandlerBuffer();
