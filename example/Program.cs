@@ -77,7 +77,7 @@ static class Program
 }
 
 // The game's own calls that the plug-in patches, made each frame before the plug-in's Update.
-class TheGame : MonoBehaviour
+public class TheGame : MonoBehaviour
 {
     void Update()
     {

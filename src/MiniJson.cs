@@ -83,7 +83,8 @@ namespace CityBuilderBeta
                 while (true)
                 {
                     if (Peek(s, ref i) != '"') throw Malformed(i);
-                    var field = t?.GetField(ParseString(s, ref i), BindingFlags.Public | BindingFlags.Instance);
+                    var key = ParseString(s, ref i);
+                    var field = t?.GetField(key, BindingFlags.Public | BindingFlags.Instance);
                     Expect(s, ref i, ':');
                     var v = Parse(s, ref i, field?.FieldType);
                     field?.SetValue(obj, As(v, field.FieldType));
