@@ -1,6 +1,7 @@
 // The example host: does the part of BepInEx and the game for the plug-in, on the stand-ins in
 // stubs/, and plays the game by typed commands, one a line (see README.md).
 using System;
+using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -39,7 +40,9 @@ static class Program
                     break;
                 case "use": if (noMod) System.Console.WriteLine("no host mod"); else Use(arg); break;
                 case "wait":
-                    for (var t = 0.05f; t < float.Parse(arg); t += 0.1f) { Frame(); Thread.Sleep(10); }
+                    float seconds;
+                    float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds);
+                    for (var t = 0.05f; t < seconds; t += 0.1f) { Frame(); Thread.Sleep(10); }
                     continue;
                 case "key":
                     Key key;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key { None, Enter, Escape, PageUp, PageDown, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
+    public enum Key { None, PageUp, PageDown, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
 
     public class KeyControl { public bool wasPressedThisFrame; }
 
