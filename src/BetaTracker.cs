@@ -387,14 +387,16 @@ namespace CityBuilderBeta
             // queued entry's version, at most 200. Other versions follow in later rounds.
             var ver = state.queue[0].ver;
             var batch = state.queue.Where(e => e.ver == ver).Take(200).ToList();
+            var sent = batch.Select(e => e.uses).ToList();
             var env = new ReportBody { p_code = cfgCode.Value, p_version = ver, p_valheim = global::Version.GetVersionString(false), p_entries = batch };
             StartCoroutine(Post("report", MiniJson.Write(env), (ok, text) =>
             {
                 if (ok)
                 {
-                    // Removes exactly the entries that were sent. Entries queued while the request
-                    // ran stay for the next round.
-                    foreach (var e in batch) state.queue.Remove(e);
+                    // Removes exactly the entries that were sent. Uses added to one of them and
+                    // entries queued while the request ran stay for the next round.
+                    for (int i = 0; i < batch.Count; i++)
+                        if ((batch[i].uses -= sent[i]) <= 0) state.queue.Remove(batch[i]);
                     lastResult = "sent " + batch.Count + " at " + DateTime.Now.ToString("HH:mm");
                     Save();
                     if (state.queue.Count > 0) sendT = 5f;
