@@ -127,23 +127,23 @@ namespace CityBuilderBeta
             Load();
             Features.Used += OnUsed;
             // our own panel must not move the player / look around / fire tools while it is open
-            var hp = new Harmony(Guid);
-            Patch(hp, typeof(Player), "TakeInput", nameof(NoInput), false);
-            Patch(hp, typeof(PlayerController), "TakeInput", nameof(NoInput), false);
-            Patch(hp, typeof(GameCamera), "UpdateMouseCapture", nameof(SkipCapture), true);
+            var harmony = new Harmony(Guid);
+            Patch(harmony, typeof(Player), "TakeInput", nameof(NoInput), false);
+            Patch(harmony, typeof(PlayerController), "TakeInput", nameof(NoInput), false);
+            Patch(harmony, typeof(GameCamera), "UpdateMouseCapture", nameof(SkipCapture), true);
             Logger.LogInfo("Beta Tracker " + Version + " for Valheim City Builder " + Features.Version + ", "
                 + Features.All.features.Count + " features"
                 + (Named ? ", tester " + cfgName.Value : " – set a tester name (F9 or config) to take part"));
         }
 
-        void Patch(Harmony h, Type t, string method, string patch, bool prefix)
+        void Patch(Harmony harmony, Type t, string method, string patch, bool prefix)
         {
             try
             {
-                var pf = new HarmonyMethod(typeof(BetaTracker), patch);
+                var patchMethod = new HarmonyMethod(typeof(BetaTracker), patch);
                 // The patch method is found by name on this class. A failed patch only logs, and
                 // the tracker runs without that input block.
-                h.Patch(AccessTools.Method(t, method), prefix ? pf : null, prefix ? null : pf);
+                harmony.Patch(AccessTools.Method(t, method), prefix ? patchMethod : null, prefix ? null : patchMethod);
             }
             catch (Exception e) { Logger.LogWarning("Patch " + t.Name + "." + method + ": " + e.Message); }
         }
