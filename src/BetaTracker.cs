@@ -318,7 +318,7 @@ namespace CityBuilderBeta
             noteFor = id; noteVerdict = -1; noteText = "";
         }
 
-        // Seen: the tester verdict of this feature in this mode, for this or a newer version
+        // Whether the tester has a verdict on this feature in this mode that still counts (see RatingOf)
         bool Rated(string id, string m) { return RatingOf(id, m) != null; }
 
         /// <summary>
